@@ -154,9 +154,9 @@ namespace Fendatro {
 				personMechanics.Clear();
 			} else if (mechanics != null) {
 				mechanics.Release();
-				// Clearing ui lets a later person-mode instance on this atom attach its own
-				// UIHook.
-				mechanics.ui = null;
+				// Only the instance that owns the UIHook clears it, so a later person-mode
+				// instance on this atom can attach its own while a refused one never does.
+				if (ui != null) mechanics.ui = null;
 				ui?.OnDestroy();
 			}
 		}
