@@ -33,12 +33,12 @@ public class VectorN
 
     public void SetValue(int i, float v)
     {
-        // The equality check runs before clamping, so an out-of-range value still fires the
-        // callback even when its clamped result matches the stored value.
-        if (val[i] == v) return;
+        // Clamped before the equality check, so an out-of-range value whose clamped result
+        // matches the stored value fires no callback.
         if (v > max[i])
             v = max[i];
         else if (v < min[i]) v   = min[i];
+        if (val[i] == v) return;
         val[i]                   = v;
         OnVector3Changed?.Invoke(GetV3());
     }
