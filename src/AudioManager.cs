@@ -168,14 +168,11 @@ namespace Fendatro
 		}
 
 		/// <summary>
-		/// Choosing None leaves soundProducers null, which IsSoundProducer treats as Everything
-		/// rather than as nothing.
+		/// Choosing None leaves soundProducers empty, and Matches finds no atom by that name, so
+		/// nothing is a producer.
 		/// </summary>
 		private void SetSoundProducerAtomByName( string atomName )
 		{
-			soundProducers = null;
-			if ( atomName == choiceNone )
-				return;
 			soundProducers = new Dictionary< Collider, bool >();
 		}
 
@@ -289,10 +286,13 @@ namespace Fendatro
 			Int32 random = rnd.Next( 0, remainingClips.Count );
 			AudioClip clip = remainingClips[ random ];
 			// Each clip is drawn at most once per cycle; when the pool empties it refills from
-			// clips, though a refill can still repeat the last clip drawn.
+			// clips without the clip just drawn, so no clip plays twice in a row.
 			remainingClips.Remove( clip );
 			if ( remainingClips.Count == 0 )
+			{
 				remainingClips = new List< AudioClip >( clips );
+				remainingClips.Remove( clip );
+			}
 			return clip;
 		}
 

@@ -172,6 +172,7 @@ namespace Fendatro {
 			try {
 				var m = Mechanics.Acquire(atom);
 				StartPerson(m);
+				AudioManager.LoadBundle(m);
 				personMechanics[atom] = m;
 				if (m.enabledParam.val)
 					m.Activate();
@@ -183,6 +184,7 @@ namespace Fendatro {
 		}
 
 		void OnAtomAdded(Atom atom) {
+			AudioManager.RescanSoundProducers();
 			if (atom.type == "Person" && !personMechanics.ContainsKey(atom)) {
 				// A freshly added atom is not fully built yet, so setup is deferred to a coroutine
 				// instead of running inline.
@@ -191,6 +193,7 @@ namespace Fendatro {
 		}
 
 		void OnAtomRemoved(Atom atom) {
+			AudioManager.RescanSoundProducers();
 			if (personMechanics.TryGetValue(atom, out var m)) {
 				if (mechanics == m) {
 					ClearParamBindings(m);
