@@ -59,7 +59,7 @@ public class MechanicsTests : Scene {
 
 	[Fact]
 	public void SavedValueIsInForceAfterStart() {
-		var plugin = Plugins(person).AddPlugin<HeelAdjust3>(Path.Combine(AppContext.BaseDirectory, "HeelAdjust3.cslist"));
+		var plugin = Plugins(person).AddPlugin<HeelAdjust3>(pluginPath);
 		var saved = new JSONClass();
 		saved["HeelAdjust3"] = new JSONClass();
 		saved["HeelAdjust3"]["Foot Slope Max"] = "20";

@@ -41,9 +41,12 @@ public abstract class Scene : IDisposable {
 
 	protected static MVRPluginManager Plugins(Atom atom) => (MVRPluginManager)atom.GetStorableByID("PluginManager");
 
+	// Where the host loads the plug-in from: the test folder, beside the copied bundle.
+	protected static readonly string pluginPath = Path.Combine(AppContext.BaseDirectory, "HeelAdjust3.cslist");
+
 	// The plug-in on the atom, started by a few frames.
 	protected static HeelAdjust3 Start(Atom atom) {
-		var plugin = Plugins(atom).AddPlugin<HeelAdjust3>(Path.Combine(AppContext.BaseDirectory, "HeelAdjust3.cslist"));
+		var plugin = Plugins(atom).AddPlugin<HeelAdjust3>(pluginPath);
 		Frames();
 		return plugin;
 	}
