@@ -90,7 +90,7 @@ namespace Fendatro {
 			initialized = true;
 			OnEnable();
 			} catch (Exception e) {
-				Log.e(logTag, containingAtom.name + " init error: " + e.Message + "; disabling "+logTag+" instance.");
+				Log.e(logTag, containingAtom?.name + " init error: " + e.Message + "; disabling "+logTag+" instance.");
 				refuse = true;
 				enabledJSON.val = false;
 			}
@@ -267,13 +267,14 @@ namespace Fendatro {
 		}
 
 		void OnPersonSelected(string val) {
-			if (val == "None") {mechanics = null; return;}
 			var atom = personMechanics.Keys.FirstOrDefault(a => a.name == val);
-			if (atom == null) return;
+			if (atom == null && val != "None") return;
 			if (mechanics != null) {
 				ClearParamBindings(mechanics);
 				mechanics.onCurrentItemChanged -= UpdateToggleItemButton;
 			}
+			// None unbinds the person shown before, so the controls reach no one.
+			if (val == "None") {mechanics = null; return;}
 			if (!personMechanics.TryGetValue(atom, out mechanics)) return;
 			// Removing before adding keeps exactly one subscription when the same person is
 			// selected again.

@@ -44,7 +44,7 @@ public class PanelTests : Scene {
 		var plugin = Start(host.AddAtom("Empty", "Empty"));
 		var chooser = plugin.UITransform.GetComponentInChildren<UIPopup>();
 		Assert.Equal(new[] {"None", "Person", "Person#2"}, chooser.popupValues);
-		chooser.currentValue = "Person#2";
+		foreach (var choice in new[] {"Person", "None", "Person#2"}) chooser.currentValue = choice;
 		Assert.Equal(20, plugin.uiOrdered.Count);
 		At<Toggle>(plugin, 7).isOn = false;
 		Assert.Equal((true, false), (MechanicsOf(person).collisionEnabled.val, MechanicsOf(second).collisionEnabled.val));
