@@ -319,13 +319,13 @@ namespace Fendatro
 
 		/// <summary>
 		/// A failed load returns early, so footstepBundle keeps the empty request and LoadBundle
-		/// will not queue another one until ReleaseBundle clears it.
+		/// will not queue another one until ReleaseBundle clears it. A request released while it
+		/// was loading is no longer footstepBundle, and its bundle is not taken up again.
 		/// </summary>
 		private static void OnBundleLoaded( MeshVR.AssetLoader.AssetBundleFromFileRequest request )
 		{
-			if ( request.assetBundle == null )
+			if ( request.assetBundle == null || request != footstepBundle )
 				return;
-			footstepBundle = request;
 
 			// Library names are taken once from the shared bundle and reused by every host;
 			// Distinct keeps one entry per folder however many clips it holds.

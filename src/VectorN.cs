@@ -78,7 +78,7 @@ public class VectorN
             int end = ja.Count < val.Length ? ja.Count : val.Length;
             int i   = 0;
             for (; i < end; i++)
-                val[i] = ja[i].AsFloat;
+                val[i] = Mathf.Clamp(ja[i].AsFloat, min[i], max[i]);
             if (setMissingToDefault)
                 for (; i < val.Length; i++)
                     val[i] = defaultVal[i];
@@ -99,7 +99,7 @@ public class VectorN
         if (!forceStore && val.SequenceEqual(defaultVal)) return false;
         SimpleJSON.JSONArray js = new SimpleJSON.JSONArray();
         foreach (float v in val)
-            js.Add((string) null, (SimpleJSON.JSONNode) v.ToString());
+            js.Add((string) null, (SimpleJSON.JSONNode) v.ToString(System.Globalization.CultureInfo.InvariantCulture));
         jc[name] = js;
         return true;
     }
