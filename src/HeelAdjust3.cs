@@ -64,7 +64,7 @@ namespace Fendatro {
 				SuperController.singleton.onAtomUIDRenameHandlers += OnAtomUIDRename;
 				// The count is static so that, with several scene-mode instances, only the first
 				// registers the scene-loaded handler and only the last one destroyed removes it.
-				if (hasInstanceCount++ == 0)
+				if (sceneInstanceCount++ == 0)
 					SuperController.singleton.onSceneLoadedHandlers += OnSceneLoadedStatic;
 
 				CreatePersonChooserUI();
@@ -144,7 +144,7 @@ namespace Fendatro {
 			if (sceneMode) {
 				SuperController.singleton.onAtomRemovedHandlers -= OnAtomRemoved;
 				SuperController.singleton.onAtomUIDRenameHandlers -= OnAtomUIDRename;
-				if (--hasInstanceCount == 0)
+				if (--sceneInstanceCount == 0)
 					SuperController.singleton.onSceneLoadedHandlers -= OnSceneLoadedStatic;
 
 				foreach (var kv in personMechanics) {
@@ -224,7 +224,7 @@ namespace Fendatro {
 			hasScenePackagePresets = d.Count > 0;
 		}
 
-		static int hasInstanceCount;
+		static int sceneInstanceCount;
 
 		IEnumerator SetupPerson(Atom atom) {
 			// Waits until the atom is parented and has its character selector, then one more short
