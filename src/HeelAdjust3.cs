@@ -245,9 +245,9 @@ namespace Fendatro {
 			personChooser = new JSONStorableStringChooser("Person", choices, choices[0], "Person");
 			personChooser.setCallbackFunction += OnPersonSelected;
 			var popup = CreatePopup(personChooser);
-			var rect = popup.GetComponent<LayoutElement>();
-			rect.minHeight = 50;
-			rect.preferredHeight = 50;
+			var layout = popup.GetComponent<LayoutElement>();
+			layout.minHeight = 50;
+			layout.preferredHeight = 50;
 
 			var toggle = CreateToggle("Enabled", true);
 			toggle.toggle.isOn = true;
@@ -291,10 +291,9 @@ namespace Fendatro {
 		}
 
 		UIDynamicToggle CreateToggle(string name, bool rightSide = false) {
-			var goTrigger = CreateUIElement(manager.configurableTogglePrefab.transform, rightSide);
-			var mrt = goTrigger.GetComponent<UIDynamicToggle>();
-			mrt.label = name;
-			return mrt;
+			var toggle = CreateUIElement(manager.configurableTogglePrefab.transform, rightSide).GetComponent<UIDynamicToggle>();
+			toggle.label = name;
+			return toggle;
 		}
 
 		public static void UpdateChooser(JSONStorableStringChooser chooser) {
@@ -330,9 +329,9 @@ namespace Fendatro {
 
 			uiorder.Add(CreateToggle(m.autoCalculateDeltas));
 			var popup = CreatePopup(m.heightAdjustMode, true);
-			var rect = popup.GetComponent<LayoutElement>();
-			rect.minHeight = 55;
-			rect.preferredHeight = 55;
+			var popupLayout = popup.GetComponent<LayoutElement>();
+			popupLayout.minHeight = 55;
+			popupLayout.preferredHeight = 55;
 			popup.popupPanelHeight = 270f;
 			popup.labelWidth = 200f;
 			uiorder.Add(popup);
@@ -357,8 +356,8 @@ namespace Fendatro {
 
 			var stepsText = uiManager.CreateSimpleTextField("Foot Steps", false, 40);
 			stepsText.UItext.alignment = TextAnchor.MiddleCenter;
-			var t2e = stepsText.GetComponent<LayoutElement>();
-			t2e.minWidth = t2e.preferredWidth = 1064f;
+			var stepsLayout = stepsText.GetComponent<LayoutElement>();
+			stepsLayout.minWidth = stepsLayout.preferredWidth = 1064f;
 			uiorder.Add(stepsText);
 
 			var spacer = CreateSpacer(true);
