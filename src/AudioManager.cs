@@ -266,8 +266,8 @@ namespace Fendatro
 
 			// Library name is the third path segment of each asset name; a path with fewer than
 			// three segments throws here, and a name matching no library leaves clips empty.
-			IEnumerable<string> assettostore = assets.Where( x => x.Split( '/' )[ 2 ] == library );
-			clips = assettostore
+			clips = assets
+				.Where( x => x.Split( '/' )[ 2 ] == library )
 				.Select( x => footstepBundle.assetBundle.LoadAsset< AudioClip >( x ) )
 				.ToList();
 			remainingClips = new List< AudioClip >( clips );
@@ -283,8 +283,7 @@ namespace Fendatro
 			if ( clips.Count == 1 )
 				return clips[ 0 ];
 
-			Int32 random = rnd.Next( 0, remainingClips.Count );
-			AudioClip clip = remainingClips[ random ];
+			AudioClip clip = remainingClips[ rnd.Next( 0, remainingClips.Count ) ];
 			// Each clip is drawn at most once per cycle; when the pool empties it refills from
 			// clips without the clip just drawn, so no clip plays twice in a row.
 			remainingClips.Remove( clip );

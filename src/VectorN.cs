@@ -85,7 +85,7 @@ public class VectorN
 
             OnVector3Changed?.Invoke(GetV3());
         }
-        catch (System.Exception e)
+        catch (System.Exception)
         {
             Log.u("wrong JSON save data \"" + name + "\"");
             SetValToDefault();
@@ -99,7 +99,7 @@ public class VectorN
         if (!forceStore && val.SequenceEqual(defaultVal)) return false;
         SimpleJSON.JSONArray js = new SimpleJSON.JSONArray();
         foreach (float v in val)
-            js.Add((string) null, (SimpleJSON.JSONNode) v.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            js.Add(null, v.ToString(System.Globalization.CultureInfo.InvariantCulture));
         jc[name] = js;
         return true;
     }
