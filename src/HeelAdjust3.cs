@@ -27,7 +27,7 @@ namespace Fendatro {
 			logTag = sceneMode? "[HAS]": "[HAP]";
 			if (AudioManager.resolvedBundlePath == null) AudioManager.resolvedBundlePath = Mechanics.GetBundlePath(this);
 
-			FileManagerSecure.CreateDirectory("Saves/PluginData/Fendatro/HeelAdjust3");
+			FileManagerSecure.CreateDirectory(Mechanics.presetDir);
 
 			uiManager = new UIManager(this, CreateUIElement, leftUIElements, rightUIElements);
 			existingPresets = Mechanics.GetExistingPresets(this, out hasScenePackagePresets);
@@ -346,7 +346,7 @@ namespace Fendatro {
 			uiorder.Add(CreateToggle(m.showColliders, true));
 			// RehangSceneUI pairs uiOrdered[i] with storablesOrdered[i], so the first ten controls
 			// must keep this exact order. The showColliders toggle is the tenth, at index 9.
-			if (uiorder.Count != 10) Log.e(logTag, "check UIHook.idxShowCollider");
+			if (uiorder.Count != UIHook.idxShowCollider + 1) Log.e(logTag, "check UIHook.idxShowCollider");
 
 			importPresetsButton = CreateButton("");
 			importPresetsButton.button.onClick.AddListener(OnImportOrRescanPresets);

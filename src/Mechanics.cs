@@ -8,7 +8,7 @@ using UnityEngine;
 namespace Fendatro {
 	// The heel adjustment of one person, shared by every plugin instance that works on the atom.
 	public class Mechanics: JSONStorable {
-		const string presetDir = "Saves/PluginData/Fendatro/HeelAdjust3";
+		internal const string presetDir = "Saves/PluginData/Fendatro/HeelAdjust3";
 
 		public int userCount;
 		internal UIHook ui;
